@@ -25,8 +25,8 @@ public static class ImageProcessor
         // gives x=100, w=1800.
         int x = (int)(source.Cols * left);
         int y = (int)(source.Rows * top);
-        int w = (int)(source.Cols * (right - left));
-        int h = (int)(source.Rows * (bottom - top));
+        int w = (int)(source.Cols * right) - x;
+        int h = (int)(source.Rows * bottom) - y;
 
         // Clamping after scaling keeps the rectangle inside the image with at least one pixel, so
         // reversed or out-of-range fractions still give a valid crop.
