@@ -11,18 +11,12 @@ public static class BitmapSourceConverter
 {
     public static BitmapSource ToBitmapSource(this Mat source)
     {
-        if (source.Depth() != MatType.CV_8U)
-            throw new NotSupportedException("Only 8-bit images are supported.");
-        PixelFormat format = source.Channels() switch
-        {
-            1 => PixelFormats.Gray8,
-            3 => PixelFormats.Bgr24,
-            4 => PixelFormats.Bgra32,
-            _ => throw new NotSupportedException("Only 1, 3 or 4 channels are supported.")
-        };
+        // The program reads every page with ImreadModes.Color, so the Mat is 8-bit BGR.
+        if (source.Type() != MatType.CV_8UC3)
+            throw new NotSupportedException("Only 8-bit BGR images are supported.");
         int stride = (int)source.Step();
         // BitmapSource.Create copies the buffer, so the Mat may be disposed afterwards.
-        return BitmapSource.Create(source.Cols, source.Rows, 96, 96, format, null,
+        return BitmapSource.Create(source.Cols, source.Rows, 96, 96, PixelFormats.Bgr24, null,
             source.Data, stride * source.Rows, stride);
     }
 }
