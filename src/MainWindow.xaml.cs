@@ -3,6 +3,7 @@ using OpenCvSharp;
 using OpenCvSharp.WpfExtensions;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
@@ -77,6 +78,7 @@ public partial class MainWindow : System.Windows.Window
         // The previous image is released before the next one is read, so only one full scan stays
         // in memory.
         _currentMat?.Dispose();
+        _currentMat = null;
         if (File.Exists(page.FilePath))
         {
             _currentMat = Cv2.ImRead(page.FilePath, ImreadModes.Color);
@@ -314,7 +316,7 @@ public partial class MainWindow : System.Windows.Window
     private void RotateLeftPage_Click(object sender, RoutedEventArgs e)
     {
         if (_currentPage == null || sender is not Button btn) return;
-        double delta = double.Parse(btn.CommandParameter.ToString() ?? "0");
+        double delta = double.Parse(btn.CommandParameter.ToString() ?? "0", CultureInfo.InvariantCulture);
         // Angles accumulate without limit. Each button adds its CommandParameter as degrees.
         _currentPage.LeftPageAngle += delta;
         UpdateAngleLabel(); UpdatePreviewMarkup();
@@ -323,7 +325,7 @@ public partial class MainWindow : System.Windows.Window
     private void RotateRightPage_Click(object sender, RoutedEventArgs e)
     {
         if (_currentPage == null || sender is not Button btn) return;
-        double delta = double.Parse(btn.CommandParameter.ToString() ?? "0");
+        double delta = double.Parse(btn.CommandParameter.ToString() ?? "0", CultureInfo.InvariantCulture);
         _currentPage.RightPageAngle += delta;
         UpdateAngleLabel(); UpdatePreviewMarkup();
     }
