@@ -180,12 +180,12 @@ public partial class MainWindow : System.Windows.Window
 
         // EvenOdd makes the crop rectangle a hole in the full-canvas rectangle, so only the area
         // outside the crop is dimmed.
-        var outTS = new RectangleGeometry(new System.Windows.Rect(0, 0, cW, cH));
-        var inTS = new RectangleGeometry(new System.Windows.Rect(x1, y1, x2 - x1, y2 - y1));
+        var outerGeometry = new RectangleGeometry(new System.Windows.Rect(0, 0, cW, cH));
+        var cropGeometry = new RectangleGeometry(new System.Windows.Rect(x1, y1, x2 - x1, y2 - y1));
         // The group holds the outer rectangle first and the crop rectangle second.
         var combined = new GeometryGroup { FillRule = FillRule.EvenOdd };
-        combined.Children.Add(outTS);
-        combined.Children.Add(inTS);
+        combined.Children.Add(outerGeometry);
+        combined.Children.Add(cropGeometry);
         OverlayPath.Data = combined;
     }
 
